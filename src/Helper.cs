@@ -25,6 +25,21 @@ public class Helper {
 		return b;
 	}
 	/// <summary>
+	/// A grid over the box of GetCylinderBoundingBounds, which starts at offset: grid[x, y, z] is
+	/// true where offset + (x, y, z) lies within width of the segment from startPos to endPos.
+	/// </summary>
+	public static void GetCylinderGrid(Vector3 startPos, Vector3 endPos, float width, out Vector3 offset, out bool[,,] grid)
+	{
+		Bounds b = GetCylinderBoundingBounds(startPos, endPos, width);
+		offset = b.min;
+		Vector3 size = b.max - b.min;
+		grid = new bool[Mathf.CeilToInt(size.x) + 1, Mathf.CeilToInt(size.y) + 1, Mathf.CeilToInt(size.z) + 1];
+		for (int x = 0; x < grid.GetLength(0); x++)
+			for (int y = 0; y < grid.GetLength(1); y++)
+				for (int z = 0; z < grid.GetLength(2); z++)
+					grid[x, y, z] = GetDistance(startPos, endPos, offset + new Vector3(x, y, z)) <= width;
+	}
+	/// <summary>
 	/// Calculates the distance between a point and a line (given by
 	/// two points)
 	/// </summary>

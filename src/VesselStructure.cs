@@ -78,7 +78,7 @@ public class VesselStructure
             .SetMaximalAttractorDistance(Mathf.Sqrt(distance * distance + radiusOnPlane * radiusOnPlane));
 
         var childDistance = distance/5f;
-        var childPosition = Vector3.zero + childDistance*plane.normal;
+        var childPosition = Vector3.zero - childDistance*plane.normal;
 
         // Seeds a first child a fifth of the way toward the plane so growth starts heading at the
         // disc.

@@ -53,7 +53,7 @@ public class VesselVoxelTreeTest : MonoBehaviour
                     if (leaf.Parent == null)
                         continue;
 
-                    var pos = leaf.Position;
+                    var pos = leaf.Position - tree.Offset;
 
                     // Points from parent to leaf, so the open region extends past the tip outward.
                     var direction = -(leaf.Parent.Position - leaf.Position);
@@ -89,12 +89,13 @@ public class VesselVoxelTreeTest : MonoBehaviour
                 // The push strength equals the root width, so a thicker trunk pushes harder.
                 var pushForce = structure.Root.Width;
 
-                fluidController.SetConstantPush(start, direction1, pushForce);
+                fluidController.SetConstantPush(start - tree.Offset, direction1, pushForce);
                 // Push depth is the root-to-child distance capped at 3, rounded up.
                 fluidController.pushSize = (int)Mathf.Ceil(Mathf.Min((child.Position - start).magnitude, 3));
                 fluidController.pushType = FluidController.PushType.ConstantPush;
 
                 fluidController.edgesDeflect = false;
+                fluidController.offset = tree.Offset;
             });
         });
     }
