@@ -145,7 +145,6 @@ namespace UnityEngine {
 
 		public static float value { get { return (float)generator.NextDouble(); } }
 
-		/// <summary>The max is included.</summary>
 		public static float Range(float min, float max) {
 			return min + value * (max - min);
 		}
