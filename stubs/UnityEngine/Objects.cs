@@ -18,8 +18,6 @@ namespace UnityEngine {
 	public class GameObject : Object {
 		readonly List<Component> components = new List<Component>();
 
-		public GameObject() : this("New Game Object") {}
-
 		public GameObject(string name) {
 			this.name = name;
 			transform = AddComponent<Transform>();
