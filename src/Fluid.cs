@@ -205,7 +205,8 @@ public class Fluid {
       }
       return;
     }
-    byte booleans = deflects ? (byte)0x40 : (byte)0;
+    // Bit 0x40 marks a cell that does not deflect, as SetWallBounds and GetWallDeflects read it.
+    byte booleans = deflects ? (byte)0 : (byte)0x40;
     // 0xBF clears only bit 0x40 before the new value is ORed in, so the wall bit 0x80 and the
     // other bits are kept.
     this.wall[_I(i, j, k, sizeYZ, sizeZ)] = (byte)((this.wall[_I(i, j, k, sizeYZ, sizeZ)] & (0xBF)) | booleans);
@@ -229,9 +230,8 @@ public class Fluid {
     if (i < 0 || i > sizeX - 1 || j < 0 || j > sizeY - 1 || k < 0 || k > sizeZ - 1) {
       return true;
     }
-    // This is inverted against the flag. A set 0x40 bit returns false, so a cell with bit 0x40 set
-    // is treated as not deflecting. SetWallBounds reads the bit the same way: it reflects only
-    // when 0x40 is clear.
+    // A set 0x40 bit marks a cell that does not deflect, so it returns false. SetWallBounds reads
+    // the bit the same way: it reflects only when 0x40 is clear.
     return (wall[_I(i, j, k, sizeYZ, sizeZ)] & 0x40) != 0x40;
   }
 
@@ -447,6 +447,11 @@ public class Fluid {
 	/// <param name="dt">The time since the last call.</param>
   /// <param name="iter">Number of solver steps</param>
   public void Update(float dt, int iter) {
+    // A grid one cell wide, such as Optimize makes of walls alone, has no cell to solve, and the
+    // bounds need two cells per axis.
+    if (sizeX < 2 || sizeY < 2 || sizeZ < 2) {
+      return;
+    }
     // diffuse
     SwapOldNew();
 
@@ -606,14 +611,17 @@ public class Fluid {
       // A new event and countdown are created per iteration, so a late Set from one iteration
       // cannot release the next one.
       ManualResetEvent doneEvent = new ManualResetEvent(false);
-      // One work item per inner x plane. If sizeX is 2 or less, no item is queued and the
-      // countdown never reaches zero, so WaitOne blocks forever.
+      // One work item per inner x plane. If sizeX is 2 or less, no item is queued and there is
+      // nothing to wait for.
       int threadCount = sizeX - 2;
       Countdowner taskCountdown = new Countdowner(threadCount);
       for (int i = 1; i < sizeX - 1; i++) {
         ThreadPool.QueueUserWorkItem(SolveLinear2DPlane, new CalculateStepData(sizeX, sizeY, sizeZ, sizeYZ, v, v0, wall, yCoordinatesToCheck, a, cRecip, i, taskCountdown, doneEvent));
       }
-      doneEvent.WaitOne();
+      if (threadCount > 0) {
+        doneEvent.WaitOne();
+      }
+      doneEvent.Close();
     }
   }
 
@@ -674,9 +682,11 @@ public class Fluid {
     byte[] wall = data.wall;
 
     foreach (int j in data.yCoordinatesToCheck[i]) {
-      // k runs only over inner cells, but j comes from the precalculated list, which can include y
-      // = 0 and sizeY - 1. The j - 1 and j + 1 accesses then reach outside the plane; those
-      // indices still fall inside the flat array unless the plane is the first or last.
+      // The precalculated list can include the boundary rows y = 0 and sizeY - 1, whose j - 1 and
+      // j + 1 neighbours would lie in the next x plane; like k, only inner rows are solved.
+      if (j == 0 || j == data.sizeY - 1) {
+        continue;
+      }
       for (int k = 1; k < sizeZ - 1; k++) {
         if ((wall[_I(i, j, k, sizeYZ, sizeZ)] & 0x80) == 0x80) {
           v[_I(i, j, k, sizeYZ, sizeZ)] = 0;
@@ -727,9 +737,9 @@ public class Fluid {
       foreach (int j in yCoordinatesToCheck[i]) {
         for (int k = 1; k < sizeZ - 1; k++) {
 
-          // -1/3 stands in for Stam's -0.5 * h factor with a central difference over three axes.
-          // The pressure is reset to 0 as the starting guess for the solve.
-          div[_I(i, j, k, sizeYZ, sizeZ)] = -0.33333334f * (velocityX[_I(i + 1, j, k, sizeYZ, sizeZ)] - velocityX[_I(i - 1, j, k, sizeYZ, sizeZ)] +
+          // Stam's -0.5 * h factor of the central difference, matching the 0.5 of the gradient
+          // below. The pressure is reset to 0 as the starting guess for the solve.
+          div[_I(i, j, k, sizeYZ, sizeZ)] = -0.5f * (velocityX[_I(i + 1, j, k, sizeYZ, sizeZ)] - velocityX[_I(i - 1, j, k, sizeYZ, sizeZ)] +
             velocityY[_I(i, j + 1, k, sizeYZ, sizeZ)] - velocityY[_I(i, j - 1, k, sizeYZ, sizeZ)] +
             velocityZ[_I(i, j, k + 1, sizeYZ, sizeZ)] - velocityZ[_I(i, j, k - 1, sizeYZ, sizeZ)]) / m;
           p[_I(i, j, k, sizeYZ, sizeZ)] = 0;

@@ -161,7 +161,7 @@ public class FluidConstructor : MonoBehaviour {
 								(int)Mathf.Round(x + offset.x),
 								(int)Mathf.Round(y + offset.y),
 								(int)Mathf.Round(z + offset.z)
-								, true);
+								, false);
 						} catch (IndexOutOfRangeException e) {
 							Debug.Log(e);
 						}

@@ -28,6 +28,7 @@ public class FluidParticleController : MonoBehaviour {
     //... and so on as we can see the particle are emitted evenly after some time we should get the it/sec we expect
 
     private bool stopped;
+    private float particlesToEmit; // the fraction of a particle left over from the last steps
 
     public Vector3 offset;
 
@@ -97,8 +98,10 @@ public class FluidParticleController : MonoBehaviour {
         // FluidController.Update consumes and clears this, so if several Updates run between fixed
         // steps only the first sees it.
         fluidController.Amplifi(amplification); // the fluid is amplified once for the all particle system
-        // Emits emissionRate particles on every fixed step.
-        particleSystem.Emit(emissionRate); // we emit all particles at the same time
+        // Emits emissionRate particles a second, amplified, keeping the fraction for the next step.
+        particlesToEmit += emissionRate * deltaTime * amplification;
+        particleSystem.Emit((int)particlesToEmit); // we emit all particles at the same time
+        particlesToEmit -= (int)particlesToEmit;
         int count = particleSystem.GetParticles(curParticles);
         List<int> particlesToKill = new List<int>();
         int particlesPenetratingVessel = 0;
@@ -151,7 +154,8 @@ public class FluidParticleController : MonoBehaviour {
         }
 
         // Population mean and variance over surviving particles only; velSum holds exactly count
-        // minus the killed ones. When every particle is killed both are 0/0, which is NaN.
+        // minus the killed ones. When every particle is killed both are 0/0, which is NaN, and
+        // the step adds no velocity figures.
         float avg = fluidVelocitySum/((float)count - (float)particlesToKill.Count);
         float sum = 0;
         foreach (float val in velSum) {
@@ -161,8 +165,10 @@ public class FluidParticleController : MonoBehaviour {
 
         particlesArrivedAtDestinationLastFrames.Add(particlesArrivedAtDestination);
         particlesPenetratingVesselEdgeCountLastFrames.Add(particlesPenetratingVessel);
-        velocityVarianceLastFrames.Add(variance);
-        averageVelocityVarianceLastFrames.Add(avg);
+        if (velSum.Count > 0) {
+            velocityVarianceLastFrames.Add(variance);
+            averageVelocityVarianceLastFrames.Add(avg);
+        }
         if (printFrameCount > countDiedParticlesLastSeconds / deltaTime / 2) {
             printFrameCount = 0;
         }

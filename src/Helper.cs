@@ -9,7 +9,7 @@ public class Helper {
 	public static Bounds GetCylinderBoundingBounds(Vector3 startPos, Vector3 endPos, float width)
 	{
 		Bounds b;
-		b = new Bounds();
+		b = new Bounds(startPos, Vector3.zero);
 		Vector3 diff = endPos - startPos;
 		diff.Normalize();
 		Quaternion rotation = Quaternion.FromToRotation(Vector3.up, diff);

@@ -143,6 +143,8 @@ public class VesselStructure
     {
         Reset();
         Branches.Add(Root);
+        // A first child seeded by GeneratePlaneTree grows on from there.
+        Branches.UnionWith(Root.Children);
 
         lock (syncLock)
         {
@@ -186,7 +188,12 @@ public class VesselStructure
             return;
         }
 
+        var branchCount = Branches.Count;
         AddBranches(newBranches);
+
+        //If every new branch was refused at the full root, nothing grows any more.
+        if (Branches.Count == branchCount)
+            DoneGrowing = true;
     }
 
     private void ProcessBranchGrowth()

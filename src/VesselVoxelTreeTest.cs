@@ -120,7 +120,7 @@ public class VesselVoxelTreeTest : MonoBehaviour
                             (int)Mathf.Round(x + origin.x),
                             (int)Mathf.Round(y + origin.y),
                             (int)Mathf.Round(z + origin.z),
-                            true);
+                            false);
                         }
                         catch (IndexOutOfRangeException)
                         { }

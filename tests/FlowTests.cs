@@ -69,7 +69,7 @@ public class FlowTests
         if (openTop)
             for (int x = 0; x < 32; x++)
                 for (int z = 0; z < 32; z++)
-                    Program.fluidController.Fluid.SetWallDeflects(x, 31, z, true);
+                    Program.fluidController.Fluid.SetWallDeflects(x, 31, z, false);
 
         for (int i = 0; i < 100 && particles.ParticlesArrivedAtDestination + particles.ParticlesPenetratingVesselEdge == 0; i++)
             Scenes.Frames(1);

@@ -14,7 +14,7 @@ public class FluidTests
         Assert.False(fluid.GetWall(1, 2, 3));
         Assert.True(fluid.GetWallDeflects(1, 2, 3));
 
-        fluid.SetWallDeflects(1, 2, 3, true);
+        fluid.SetWallDeflects(1, 2, 3, false);
         fluid.SetWall(1, 2, 3, true);
         Assert.True(fluid.GetWall(1, 2, 3));
         Assert.False(fluid.GetWallDeflects(1, 2, 3));
@@ -22,7 +22,7 @@ public class FluidTests
         fluid.SetWall(1, 2, 3, false);
         Assert.False(fluid.GetWall(1, 2, 3));
         Assert.False(fluid.GetWallDeflects(1, 2, 3));
-        fluid.SetWallDeflects(1, 2, 3, false);
+        fluid.SetWallDeflects(1, 2, 3, true);
         Assert.True(fluid.GetWallDeflects(1, 2, 3));
     }
 
@@ -131,5 +131,57 @@ public class FluidTests
         Assert.True(fluid.GetVelocity(4, 3, 4).y > 0);
         Assert.NotEqual(Vector3.zero, fluid.GetVelocity(3, 3, 4));
         Assert.Equal(Vector3.zero, fluid.GetVelocity(4, 6, 4));
+    }
+
+    [Fact]
+    public void UpdateRemovesMostOfASmoothFlowsDivergence()
+    {
+        var fluid = new Fluid(16, 16, 16, 0);
+        for (int x = 1; x < 15; x++)
+            for (int y = 1; y < 15; y++)
+                for (int z = 1; z < 15; z++)
+                    fluid.SetVelocity(x, y, z, new Vector3((float)Math.Exp(-((x - 8) * (x - 8) + (y - 8) * (y - 8) + (z - 8) * (z - 8)) / 9.0), 0, 0), true);
+        var before = Divergence(fluid);
+
+        fluid.Update(0.0001f, 60);
+
+        Assert.True(Divergence(fluid) < 0.15f * before);
+    }
+
+    static float Divergence(Fluid fluid)
+    {
+        float sum = 0;
+        for (int x = 2; x < 14; x++)
+            for (int y = 2; y < 14; y++)
+                for (int z = 2; z < 14; z++)
+                    sum += Math.Abs(fluid.GetVelocity(x + 1, y, z).x - fluid.GetVelocity(x - 1, y, z).x
+                        + fluid.GetVelocity(x, y + 1, z).y - fluid.GetVelocity(x, y - 1, z).y
+                        + fluid.GetVelocity(x, y, z + 1).z - fluid.GetVelocity(x, y, z - 1).z);
+        return sum;
+    }
+
+    [Fact]
+    public void UpdateKeepsASliceWalledOffFromTheFlowAtRest()
+    {
+        var fluid = new Fluid(4, 4, 4, 1);
+        for (int y = 1; y < 3; y++)
+            for (int z = 1; z < 3; z++)
+                fluid.SetWall(1, y, z, true);
+        fluid.UpdateWallPrecalc();
+        fluid.SetVelocity(1, 3, 1, Vector3.one, true);
+
+        fluid.Update(0.02f, 5);
+
+        for (int y = 0; y < 4; y++)
+            for (int z = 0; z < 4; z++)
+                Assert.Equal(Vector3.zero, fluid.GetVelocity(2, y, z));
+    }
+
+    [Fact]
+    public void UpdateOnGridsTooThinToSolveReturns()
+    {
+        var thin = new Fluid(2, 5, 5, 0.001f);
+        var cell = new Fluid(1, 1, 1, 0.001f);
+        Assert.True(System.Threading.Tasks.Task.Run(() => { thin.Update(0.02f, 5); cell.Update(0.02f, 5); }).Wait(5000));
     }
 }

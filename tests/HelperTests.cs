@@ -96,12 +96,13 @@ public class HelperTests
     }
 
     [Fact]
-    public void CylinderGridCoversTheBoundsFromTheOrigin()
+    public void CylinderGridCoversJustTheCylindersBounds()
     {
         var start = new Vector3(10, 10, 10);
         var end = new Vector3(10, 14, 10);
         var bounds = Helper.GetCylinderBoundingBounds(start, end, 2);
-        Assert.Equal(Vector3.zero, bounds.min);
+        Assert.Equal(8, bounds.min.x, 4);
+        Assert.Equal(10, bounds.min.y, 4);
         Assert.Equal(12, bounds.max.x, 4);
         Assert.Equal(14, bounds.max.y, 4);
 
@@ -109,11 +110,10 @@ public class HelperTests
         bool[,,] grid;
         Helper.GetCylinderGrid(start, end, 2, out offset, out grid);
         Assert.Equal(bounds.min, offset);
-        Assert.Equal(13, grid.GetLength(0));
-        Assert.True(grid[10, 12, 10]);
-        Assert.True(grid[12, 14, 10]);
-        Assert.False(grid[12, 14, 12]);
-        Assert.False(grid[10, 0, 10]);
+        Assert.Equal(5, grid.GetLength(1));
+        Assert.True(grid[2, 2, 2]);
+        Assert.True(grid[4, 4, 2]);
+        Assert.False(grid[4, 4, 4]);
     }
 
     [Fact]

@@ -59,6 +59,21 @@ public class VesselTests
 
         Assert.Equal(new Vector3(0, 4, 0), child.Position);
         Assert.Equal(Vector3.up, child.GrowDirection);
+
+        Grow(structure);
+        Assert.Contains(child, structure.Branches);
+        Assert.NotEmpty(child.Children);
+    }
+
+    [Fact]
+    public void GrowthEndsWhenOnlyTheFullRootIsPulled()
+    {
+        var structure = new VesselStructure().SetRoot(Vector3.zero).SetAttractorPositions(new[] { new Vector3(15, 0, 0) });
+        Add(structure, structure.Root, new Vector3(0, 0, 100));
+        Add(structure, structure.Root, new Vector3(0, 0, -100));
+
+        Assert.Equal(3, Grow(structure).Branches.Count);
+        Assert.Equal(2, structure.Root.Children.Count);
     }
 
     [Fact]

@@ -88,6 +88,11 @@ namespace UnityEngine {
 	public struct Bounds {
 		Vector3 lower, upper;
 
+		public Bounds(Vector3 center, Vector3 size) {
+			lower = center - size / 2;
+			upper = center + size / 2;
+		}
+
 		public Vector3 min { get { return lower; } }
 		public Vector3 max { get { return upper; } }
 
